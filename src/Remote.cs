@@ -105,10 +105,10 @@ class Remote {
           message = Console.ReadLine();
         }
         else {
-          // Commands queued in once are separated by ';'. A leading ';' or a last piece with no
-          // separator is taken whole.
+          // Commands queued in once are separated by ';'. A last piece with no separator is taken
+          // whole.
           int sep = once.IndexOf(';');
-          if (sep > 0) {
+          if (sep >= 0) {
             message = once[..sep];
             once = once[(sep+1)..];
             Console.WriteLine(" $ " + message);
@@ -182,17 +182,15 @@ class Remote {
             if (ExistCheck(file)) break;
             using (StreamWriter sw = new(file)) {
               if (! comment.Equals("")) sw.WriteLine("# " + comment);
-              int l = 0;
               // Only the first 32 slots (128 bytes) are written. Slots whose first byte is 0xFF
-              // are treated as empty and skipped. Names are matched against the written-row
-              // counter l, the position BANK assigns on reload.
+              // are treated as empty and skipped. Names are matched against the slot i/4; BANK
+              // assigns the row's position on reload.
               for (int i = 0; i < 128; i += 4)
                 if (send[i] != 255) {
                   sw.Write(BitConverter.ToString(send[i..(i+4)]));
-                  if (names.Exists(x => x.Line == l))
-                    sw.Write("\t{0}", names.Find(x => x.Line == l).Name);
+                  if (names.Exists(x => x.Line == i/4))
+                    sw.Write("\t{0}", names.Find(x => x.Line == i/4).Name);
                   sw.WriteLine();
-                  l++;
                 }
             }
             Console.WriteLine(" color bank saved");
@@ -285,7 +283,7 @@ class Remote {
             if ((color[0] & 0x20) == 0) {
               // The depth byte is read as signed. A negative depth means the same span with
               // blinking.
-              int d = color[2] < 128 ? color[2] : color[2] - 255;
+              int d = color[2] < 128 ? color[2] : color[2] - 256;
               int e = color[1] + Math.Abs(d);
               Console.Write(" mode:LUNE("+color[0].ToString("X2")+")");
               Console.Write(" hue:"+color[1]+"-"+e);
@@ -295,7 +293,7 @@ class Remote {
             }
             Console.Write(" mode:FINE("+color[0].ToString("X2")+")");
             Console.Write(" hue:"+color[1]+"-"+color[2]);
-            Console.Write(" offset:"+(color[3]*100f/256f).ToString("0.0")+"%");
+            Console.WriteLine(" offset:"+(color[3]*100f/256f).ToString("0.0")+"%");
             break;
           case "CLEAR":
             Array.Fill<byte>(send, 0xff);
@@ -397,7 +395,7 @@ class Remote {
               }
             }
             if (tries < 100) break;
-            Console.Write(" no match");
+            Console.WriteLine(" no match");
             break;
           case "HARMONY":
             if ((color[0] & 0xf0) != 0) {
