@@ -102,7 +102,7 @@ class Remote {
         string message;
         if (once.Equals("")) {
           Console.Write("$ ");
-          message = Console.ReadLine();
+          message = Console.ReadLine() ?? "QUIT";
         }
         else {
           // Commands queued in once are separated by ';'. A last piece with no separator is taken

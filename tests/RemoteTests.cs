@@ -11,6 +11,8 @@ using Xunit;
 
 public class RemoteTests : IDisposable {
   readonly string dir = Directory.CreateTempSubdirectory().FullName;
+  // What Run types last; a test sets it to "" to end standard input without QUIT.
+  string quit = "\nQUIT";
 
   public void Dispose() => Directory.Delete(dir, true);
 
@@ -30,7 +32,7 @@ public class RemoteTests : IDisposable {
     });
     reader.Start();
     int Length() { lock (sb) return sb.Length; }
-    foreach (var line in (input + "\nQUIT").Split('\n')) {
+    foreach (var line in (input + quit).Split('\n')) {
       // As a person types: READ, SECRET and MONITOR wait until the output stands still, so that
       // the echoes of the previous command are in.
       if (line is "READ" or "SECRET" or "MONITOR")
@@ -56,6 +58,9 @@ public class RemoteTests : IDisposable {
     (o, log) = Run("", "keep");
     Assert.Contains("free on /dev/ttyUSB9 keep\n", o);
     Assert.Equal("", log);
+    // Standard input that ends without QUIT ends the program as QUIT does.
+    quit = "";
+    Assert.Equal("STOP\nSYNC\nRUN\n", Run("SYNC").Log);
   }
 
   [Fact]
