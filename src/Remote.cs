@@ -306,7 +306,7 @@ class Remote {
             break;
           case "COMMAND":
             string fname = GetSecond(message, "file");
-            if (fname.Length != 0) once = loadCommand(fname);
+            if (fname.Length != 0) once = loadCommand(fname) + once;
             break;
           case "POINT":
             fname = GetSecond(message, "file");
