@@ -10,9 +10,9 @@ using System.Text.RegularExpressions;
 class Remote {
   public struct Label {
     public string Name {get; }
-    public int Line {get; }
+    public int Slot {get; }
     public Label(string s, int n) {
-      Name = s; Line = n;
+      Name = s; Slot = n;
     }
   }
   static bool _continue, _listen, _store;
@@ -166,11 +166,11 @@ class Remote {
             if (loc < 0 || loc > 62) throw new Exception(" illegal range");
             // Any old name for the slot is dropped first. An empty comment then leaves the slot
             // unnamed.
-            names.RemoveAll(x => x.Line == loc);
+            names.RemoveAll(x => x.Slot == loc);
             // Slot loc occupies bytes loc*4..loc*4+3 of the bank.
             Array.Copy(color, 0, send, loc*4, 4);
             if (! comment.Equals(""))
-              {names.Add(new Label(comment, loc)); names.Sort((a,b) => a.Line - b.Line); }
+              {names.Add(new Label(comment, loc)); names.Sort((a,b) => a.Slot - b.Slot); }
             Console.WriteLine(" store {0}", BitConverter.ToString(color));
             break;
           case "SAVECOL":
@@ -188,8 +188,8 @@ class Remote {
               for (int i = 0; i < 128; i += 4)
                 if (send[i] != 255) {
                   sw.Write(BitConverter.ToString(send[i..(i+4)]));
-                  if (names.Exists(x => x.Line == i/4))
-                    sw.Write("\t{0}", names.Find(x => x.Line == i/4).Name);
+                  if (names.Exists(x => x.Slot == i/4))
+                    sw.Write("\t{0}", names.Find(x => x.Slot == i/4).Name);
                   sw.WriteLine();
                 }
             }
@@ -259,8 +259,8 @@ class Remote {
             byte[] loan = new byte[4];
             if (names.Count == 0) throw new Exception(" no color stored");
             foreach (Label x in names) {
-              Console.Write(" {0,2} {1,-16} ", x.Line, x.Name);
-              Array.Copy(send, x.Line*4, loan, 0, 4);
+              Console.Write(" {0,2} {1,-16} ", x.Slot, x.Name);
+              Array.Copy(send, x.Slot*4, loan, 0, 4);
               Console.WriteLine(BitConverter.ToString(loan));
             }
             break;
@@ -572,7 +572,7 @@ class Remote {
             if (text.Equals("off")) color[0] = 0x80;
             else if (names.Exists(x => x.Name.Equals(text))) {
               Label lab = names.Find(x => x.Name.Equals(text));
-              int idx = lab.Line;
+              int idx = lab.Slot;
               Array.Copy(send, idx*4, color, 0, 4);
               Console.WriteLine(" stored "+BitConverter.ToString(color));
             }
