@@ -571,9 +571,7 @@ class Remote {
             }
             if (text.Equals("off")) color[0] = 0x80;
             else if (names.Exists(x => x.Name.Equals(text))) {
-              Label lab = names.Find(x => x.Name.Equals(text));
-              int idx = lab.Slot;
-              Array.Copy(send, idx*4, color, 0, 4);
+              Array.Copy(send, names.Find(x => x.Name.Equals(text)).Slot*4, color, 0, 4);
               Console.WriteLine(" stored "+BitConverter.ToString(color));
             }
             else if (Regex.IsMatch(text, "^[0-9]+[a-z][a-z]$")) {
