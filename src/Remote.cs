@@ -256,12 +256,12 @@ class Remote {
             }
             break;
           case "COLOR":
-            byte[] loan = new byte[4];
+            byte[] stored = new byte[4];
             if (names.Count == 0) throw new Exception(" no color stored");
             foreach (Label x in names) {
               Console.Write(" {0,2} {1,-16} ", x.Slot, x.Name);
-              Array.Copy(send, x.Slot*4, loan, 0, 4);
-              Console.WriteLine(BitConverter.ToString(loan));
+              Array.Copy(send, x.Slot*4, stored, 0, 4);
+              Console.WriteLine(BitConverter.ToString(stored));
             }
             break;
           case "INFO":
