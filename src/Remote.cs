@@ -580,14 +580,14 @@ class Remote {
               color[0] = (byte)(md & 0x60);
               int hue = Int16.Parse(text[..^2]);
               color[1] = (byte)hueCircle(hue);
-              int flt = text[^2] - 'a';
+              int sat = text[^2] - 'a';
               // Ostwald saturation letter: 'a' gives 0, 'b' gives 10, and so on. Letters past 'z'
               // cannot match the pattern.
-              color[2] = (byte)(flt * 10);
-              int flt1 = text[^1] - 'a';
+              color[2] = (byte)(sat * 10);
+              int val = text[^1] - 'a';
               // Ostwald value letter: 'a' gives 0 and each later letter moves toward 255 by a
               // factor of 1.15. For example, 'b' gives round(255 - 255/1.15) = 33.
-              color[3] = (byte)Math.Round(255.0 - 255.0 / Math.Pow(1.15, flt1));
+              color[3] = (byte)Math.Round(255.0 - 255.0 / Math.Pow(1.15, val));
               Console.WriteLine(" ostwald "+BitConverter.ToString(color));
             }
             else if (text.Contains(',')) {
