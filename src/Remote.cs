@@ -158,26 +158,26 @@ class Remote {
             Console.WriteLine(" read {0} bytes {1} colors", c, names.Count);
             break;
           case "STORE":
-            file = GetSecond(message, "bank number");
-            if (file.Length == 0) continue;
+            string number = GetSecond(message, "bank number");
+            if (number.Length == 0) continue;
             Console.Write("color : ");
-            string comment = Console.ReadLine();
-            int loc = Int16.Parse(file);
+            string name = Console.ReadLine();
+            int loc = Int16.Parse(number);
             if (loc < 0 || loc > 62) throw new Exception(" illegal range");
-            // Any old name for the slot is dropped first. An empty comment then leaves the slot
+            // Any old name for the slot is dropped first. An empty name then leaves the slot
             // unnamed.
             names.RemoveAll(x => x.Slot == loc);
             // Slot loc occupies bytes loc*4..loc*4+3 of the bank.
             Array.Copy(color, 0, send, loc*4, 4);
-            if (! comment.Equals(""))
-              {names.Add(new Label(comment, loc)); names.Sort((a,b) => a.Slot - b.Slot); }
+            if (! name.Equals(""))
+              {names.Add(new Label(name, loc)); names.Sort((a,b) => a.Slot - b.Slot); }
             Console.WriteLine(" store {0}", BitConverter.ToString(color));
             break;
           case "SAVECOL":
             file = GetSecond(message, "file");
             if (file.Length == 0) continue;
             Console.Write(" comment : ");
-            comment = Console.ReadLine();
+            string comment = Console.ReadLine();
             if (!file.Contains('.')) file += ".bnk";
             if (ExistCheck(file)) break;
             using (StreamWriter sw = new(file)) {
